@@ -61,7 +61,7 @@ internal static class Service {
     // throws FormatException.
     if (!payload.TrimStart().StartsWith("vless://"))
       payload = Encoding.UTF8.GetString(Convert.FromBase64String(payload));
-    var out_ = new Dictionary<string, List<object>>();
+    var routes = new Dictionary<string, List<object>>();
     foreach (string row in payload.Split('\n')) {
       Uri u;
       Guid uuid;
@@ -92,22 +92,22 @@ internal static class Service {
           enabled = true, public_key = q["pbk"], short_id = q["sid"] ?? "" };
         if (!string.IsNullOrEmpty(q["flow"])) outbound["flow"] = q["flow"];
       }
-      if (!out_.ContainsKey(country)) out_[country] = new List<object>();
+      if (!routes.ContainsKey(country)) routes[country] = new List<object>();
       // Non-CDN ws+tls entries go first in their country's list; all others are appended.
-      if (cloudflare && !cdn) out_[country].Insert(0, outbound);
-      else out_[country].Add(outbound);
+      if (cloudflare && !cdn) routes[country].Insert(0, outbound);
+      else routes[country].Add(outbound);
       if (!cloudflare && u.Port == 24443 &&
           Uri.UnescapeDataString(u.Fragment).TrimStart('#') == "JalviTix DE-1") {
         // This copies the entries, so the mirror shares the same tls dictionary and differs only
         // in port.
         var mirror = new Dictionary<string, object>(outbound);
         mirror["server_port"] = 2083;
-        out_[country].Insert(0, mirror);
+        routes[country].Insert(0, mirror);
       }
     }
     // This is reached when no line survived the checks, including on empty input.
-    if (out_.Count == 0) throw new ApplicationException(
+    if (routes.Count == 0) throw new ApplicationException(
       "Доступные страны пока не найдены.");
-    return out_;
+    return routes;
   }
 }
