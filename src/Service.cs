@@ -26,8 +26,7 @@ internal static class Service {
     // token never goes to any other host.
     if (url.Scheme != "https" || url.Host != Root.Host ||
         !url.IsDefaultPort || url.UserInfo != "") throw new InvalidDataException();
-    HttpMethod method = body == null ? HttpMethod.Get : HttpMethod.Post;
-    using (var req = new HttpRequestMessage(method, url)) {
+    using (var req = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, url)) {
       if (token != "") req.Headers.Authorization =
         new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
       if (body != null) req.Content = new StringContent(Json.Serialize(body),
@@ -53,8 +52,8 @@ internal static class Service {
   }
   internal static async Task<Dictionary<string, object>> Api(string path,
     string token="", object body=null) {
-    string raw = await Fetch(new Uri(Root, path), token, body);
-    return Service.Json.Deserialize<Dictionary<string, object>>(raw);
+    return Json.Deserialize<Dictionary<string, object>>(
+      await Fetch(new Uri(Root, path), token, body));
   }
   internal static Dictionary<string, List<object>> Routes(string payload) {
     // Anything not starting with a vless link is taken as Base64; text that is not valid Base64
@@ -96,8 +95,7 @@ internal static class Service {
       // Non-CDN ws+tls entries go first in their country's list; all others are appended.
       if (cloudflare && !cdn) routes[country].Insert(0, outbound);
       else routes[country].Add(outbound);
-      if (!cloudflare && u.Port == 24443 &&
-          Uri.UnescapeDataString(u.Fragment).TrimStart('#') == "JalviTix DE-1") {
+      if (!cloudflare && u.Port == 24443 && name == "JalviTix DE-1") {
         // This copies the entries, so the mirror shares the same tls dictionary and differs only
         // in port.
         var mirror = new Dictionary<string, object>(outbound);
