@@ -112,8 +112,8 @@ internal sealed class Tunnel : IDisposable{
    var ip=path=="ip";
     process.StandardInput.WriteLine(ip?"url = https://1.1.1.1/cdn-cgi/trace":
       (secondary?"url = https://cp.cloudflare.com/generate_204":"url = https://www.gstatic.com/generate_204"));
-   process.StandardInput.Close();var pending=process.StandardOutput.ReadToEndAsync();
-   var output=await pending;process.WaitForExit();var response=output.Split('|');
+   process.StandardInput.Close();
+   var output=await process.StandardOutput.ReadToEndAsync();process.WaitForExit();var response=output.Split('|');
    // The tunnel's own local address shows that the request left through the adapter.
    bool mapped=response.Length==2&&(response[1]=="172.29.221.1"||response[1]=="fd49:86b2:36ac::1");
    Console.WriteLine(path+" "+process.ExitCode+" HTTP "+response[0]+" tun="+mapped);
